@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Zalmenia.Monitor.Lib.HxdTool;
 
 namespace Zalmenia.Monitor.Lib
 {

@@ -132,7 +132,7 @@ namespace Zalmenia.Monitor.Lib
             if (IsRunning)
             {
                 Logger.PrintWarning("[GetMonitorInfoDemo] Firmware Update is Running.");
-                return ((uint)ErrorCode.Fail_GetMonitorInfo_FirmwareUpdateRunning, new Dictionary<string, string[]>());
+                return ((uint)ErrorCode.Fail_GetMonitorInfo_FirmwareUpdating, new Dictionary<string, string[]>());
             }
 
             lock (Const_Lock.Monitor)
@@ -364,7 +364,7 @@ namespace Zalmenia.Monitor.Lib
             if (IsRunning)
             {
                 Logger.PrintWarning("[GetVCPDemo] Firmware Update is Running.");
-                return (uint)ErrorCode.Fail_GetVCPData_FirmwareUpdateRunning;
+                return (uint)ErrorCode.Fail_GetVCP_FirmwareUpdating;
             }
 
             lock (Const_Lock.Monitor)
@@ -424,7 +424,7 @@ namespace Zalmenia.Monitor.Lib
             if (IsRunning)
             {
                 Logger.PrintWarning("[GetSNDemo] Firmware Update is Running.");
-                return (uint)ErrorCode.Fail_GetVCPSN_FirmwareUpdateRunning;
+                return (uint)ErrorCode.Fail_GetStandard_FirmwareUpdating;
             }
 
             lock (Const_Lock.Monitor)
@@ -486,7 +486,7 @@ namespace Zalmenia.Monitor.Lib
             if (IsRunning)
             {
                 Logger.PrintWarning("[GetBrightDemo] Firmware Update is Running.");
-                return (uint)ErrorCode.Fail_GetVCPData_FirmwareUpdateRunning;
+                return (uint)ErrorCode.Fail_GetVCP_FirmwareUpdating;
             }
 
             lock (Const_Lock.Monitor)
@@ -575,7 +575,7 @@ namespace Zalmenia.Monitor.Lib
         {
             Logger.Print("[GetMonitorInfo_] modelName = " + modelName);
 
-            (uint, MonitorInformation) result = ((uint)ErrorCode.Fail_Unknown, new MonitorInformation());
+            (uint, MonitorInformation) result = ((uint)ErrorCode.Fail_GetMonitorInfo_Default, new MonitorInformation());
 
             try
             {
@@ -642,7 +642,7 @@ namespace Zalmenia.Monitor.Lib
             }
 
             // Reached when every listed vendor failed or threw. The returned code is from the last
-            // vendor tried, or Fail_Unknown when no hub was listed.
+            // vendor tried, or Fail_GetMonitorInfo_Default when no hub was listed.
             hubScalerType = HubScalerType.Unknown;
             Logger.PrintInformation($"[GetMonitorInfo] GetMonitorInfo Fail. (0x{result.Item1:X8})");
             return result;
@@ -654,7 +654,7 @@ namespace Zalmenia.Monitor.Lib
             if (IsRunning)
             {
                 Logger.PrintWarning("[GetMonitorInfo] Firmware Update is Running.");
-                return ((uint)ErrorCode.Fail_GetMonitorInfo_FirmwareUpdateRunning, new MonitorInformation());
+                return ((uint)ErrorCode.Fail_GetMonitorInfo_FirmwareUpdating, new MonitorInformation());
             }
 
             lock (Const_Lock.Monitor)
@@ -671,7 +671,7 @@ namespace Zalmenia.Monitor.Lib
             if (IsRunning)
             {
                 Logger.PrintWarning("[UpdateFirmversion] Firmware Update is Running.");
-                return (uint)ErrorCode.Fail_FWUpdate_FirmwareUpdateRunning;
+                return (uint)ErrorCode.Fail_UpdateFirmversion_Running;
             }
 
             Logger.Print($"[UpdateFirmversion] fwFile = {fwFile}, modelName = {modelName}, disableCheck = {disableCheck}, hubScalerType = {hubScalerType}");
@@ -700,7 +700,7 @@ namespace Zalmenia.Monitor.Lib
                     // before IsRunning is cleared on the normal path.
                     sleepPrevent.StartSleepPreventThread(1000);
 
-                    var result = (uint)ErrorCode.Fail_FWUpdate_Unknown;
+                    var result = (uint)ErrorCode.Fail_UpdateFirmversion_UnsupportHubScalerType;
 
                     switch (this.hubScalerType)
                     {
@@ -727,7 +727,7 @@ namespace Zalmenia.Monitor.Lib
                 // Cleared on the exception path too, so a failed update does not leave every
                 // guarded call refusing work.
                 IsRunning = false;
-                return (uint)ErrorCode.Fail_FWUpdate_Exception;
+                return (uint)ErrorCode.Fail_UpdateFirmversion_Exception;
             }
         }
 
@@ -837,7 +837,7 @@ namespace Zalmenia.Monitor.Lib
                         case 1: data = viaFW.GetDDC(ScalerType.MTK, id, commands); break;
                         case 2: data = viaFW.GetDDC(ScalerType.RTK, id, commands); break;
                         case 3: data = rtkFW.GetDDC(id, commands); break;
-                        default: return ((uint)ErrorCode.Fail_GetDDCData_NotSupport, null);
+                        default: return ((uint)ErrorCode.Fail_GetDDC_NotSupport, null);
                     }
 
                     return ((uint)data.Item1, data.Item2);
@@ -845,7 +845,7 @@ namespace Zalmenia.Monitor.Lib
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return ((uint)ErrorCode.Fail_GetDDCData_Exception, null);
+                    return ((uint)ErrorCode.Fail_GetDDC_Exception, null);
                 }
             }
         }
@@ -862,13 +862,13 @@ namespace Zalmenia.Monitor.Lib
                         1 => (uint)viaFW.SetDDC(ScalerType.MTK, id, commands),
                         2 => (uint)viaFW.SetDDC(ScalerType.RTK, id, commands),
                         3 => (uint)rtkFW.SetDDC(id, commands),
-                        _ => (uint)ErrorCode.Fail_SetDDCData_NotSupport
+                        _ => (uint)ErrorCode.Fail_SetDDC_NotSupport
                     };
                 }
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_SetDDCData_Exception;
+                    return (uint)ErrorCode.Fail_SetDDC_Exception;
                 }
             }
         }
@@ -886,13 +886,13 @@ namespace Zalmenia.Monitor.Lib
                         1 => (uint)viaFW.GetVCP(ScalerType.MTK, id, out VCP),
                         2 => (uint)viaFW.GetVCP(ScalerType.RTK, id, out VCP),
                         3 => (uint)rtkFW.GetVCP(id, out VCP),
-                        _ => (uint)ErrorCode.Fail_GetVCPData_NotSupport
+                        _ => (uint)ErrorCode.Fail_GetVCP_NotSupport
                     };
                 }
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_GetVCPData_Exception;
+                    return (uint)ErrorCode.Fail_GetVCP_Exception;
                 }
             }
         }
@@ -910,13 +910,13 @@ namespace Zalmenia.Monitor.Lib
                         1 => (uint)viaFW.GetSN(ScalerType.MTK, id, out SN),
                         2 => (uint)viaFW.GetSN(ScalerType.RTK, id, out SN),
                         3 => (uint)rtkFW.GetSN(id, out SN),
-                        _ => (uint)ErrorCode.Fail_GetDDCData_NotSupport
+                        _ => (uint)ErrorCode.Fail_GetDDC_NotSupport
                     };
                 }
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_GetDDCData_Exception;
+                    return (uint)ErrorCode.Fail_GetDDC_Exception;
                 }
             }
         }
@@ -943,11 +943,11 @@ namespace Zalmenia.Monitor.Lib
                     // 32-byte buffer.
                     if (data == null || data.Length is not 32 and not 64 || data[0] != 0x6E || data[1] <= 128 || data[1] - 128 > 30)
                     {
-                        return (uint)ErrorCode.Fail_GetDDCData_InvalidData;
+                        return (uint)ErrorCode.Fail_GetDDC_InvalidData;
                     }
 
                     // valueOffset falls in 1..30. At 1 the max read indexes -1 and throws, which
-                    // the catch returns as Fail_GetDDCData_Exception.
+                    // the catch returns as Fail_GetDDC_Exception.
                     int valueOffset = data[1] - 128;
 
                     // Both words are big-endian: the current value sits at valueOffset and the
@@ -962,7 +962,7 @@ namespace Zalmenia.Monitor.Lib
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_GetDDCData_Exception;
+                    return (uint)ErrorCode.Fail_GetDDC_Exception;
                 }
             }
         }
@@ -981,7 +981,7 @@ namespace Zalmenia.Monitor.Lib
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_GetDDCData_Exception;
+                    return (uint)ErrorCode.Fail_GetDDC_Exception;
                 }
             }
         }
@@ -1005,7 +1005,7 @@ namespace Zalmenia.Monitor.Lib
                     // data[1] - 128 between 1 and 30.
                     if (data == null || data.Length is not 32 and not 64 || data[0] != 0x6E || data[1] <= 128 || data[1] - 128 > 30)
                     {
-                        return (uint)ErrorCode.Fail_GetDDCData_InvalidData;
+                        return (uint)ErrorCode.Fail_GetDDC_InvalidData;
                     }
 
                     int valueOffset = data[1] - 128;
@@ -1020,7 +1020,7 @@ namespace Zalmenia.Monitor.Lib
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_GetDDCData_Exception;
+                    return (uint)ErrorCode.Fail_GetDDC_Exception;
                 }
             }
         }
@@ -1039,7 +1039,7 @@ namespace Zalmenia.Monitor.Lib
                 catch (Exception e)
                 {
                     Logger.PrintError(e);
-                    return (uint)ErrorCode.Fail_GetDDCData_Exception;
+                    return (uint)ErrorCode.Fail_GetDDC_Exception;
                 }
             }
         }

@@ -14,7 +14,7 @@ internal class OTAData
     internal uint G_ProgramSize = 0;
     internal uint DeviceInstance;
     internal (bool flag, int address) BootFlagAddress = (false, 0);
-    internal (bool flag, uint address) FWBaseAddrInFlash = (false, 0);
+    internal (bool isValid, uint data) FWBaseAddrInFlash = (false, 0);
     /// <summary>
     /// A fixed 0x2000000 bytes (32 MiB) per instance, allocated whenever an instance is created.
     /// </summary>
@@ -27,7 +27,7 @@ internal class OTAData
     /// Static, so one value is shared by all instances, unlike the per-device fields.
     /// </summary>
     internal static string CurrentDeviceS = string.Empty;
-    internal (bool flag, string scalerType) ScalerType = (false, "");
+    internal (bool Valid, string Value) ScalerType = (false, "");
     internal string BinFilePath = string.Empty;
     internal bool IgnoreResetResult = true;
     internal int MaxWriteDataLength = 128;

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using Zalmenia.Monitor.Lib.Data;
-using Zalmenia.Monitor.Lib.DP;
 
 namespace Zalmenia.Monitor.Lib.HubVIA
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using Zalmenia.Monitor.Lib.Constans;
 using Zalmenia.Monitor.Lib.Data;
 using Zalmenia.Monitor.Lib.Services;
 

@@ -265,7 +265,7 @@ namespace Zalmenia.Monitor.Lib.Interface
 
             // Beyond the checksum, a reply counts as valid only if its first byte is 0x6E and it
             // has a nonzero payload length.
-            return (success && buffer != null && buffer[0] == 0x6E && buffer[1] > 0x80 ? ErrorCode.Success : ErrorCode.Fail_GetMonitorInfo_InvalidAnswer, buffer);
+            return (success && buffer != null && buffer[0] == 0x6E && buffer[1] > 0x80 ? ErrorCode.Success : ErrorCode.Fail_GetMonitorInfo_InvalidData, buffer);
         }
 
         private Byte[] GetStandardContent(Byte[] data)
@@ -347,7 +347,7 @@ namespace Zalmenia.Monitor.Lib.Interface
             Array.Copy(commands, 0, options, 4, commands.Length);
 
             (var success, var retData) = this.GetCustomStandardData(32, 100, options);
-            return (success ? ErrorCode.Success : ErrorCode.Fail_GetDDC_GetCustomStandardData, retData);
+            return (success ? ErrorCode.Success : ErrorCode.Fail_GetDDC_GetStandardData, retData);
         }
 
         /// <summary>
@@ -601,13 +601,13 @@ namespace Zalmenia.Monitor.Lib.Interface
                 Byte[] data = this.GetStandardContent(buffer);
                 Boolean success = false;
                 // The BOM is accepted only when byte 4 matches the enabled brand flag: 'P' for
-                // PHILIPS, 'A' for AOC. With neither flag set, it is always refused.
-                if (OTAData.PHILIPS && data[4] == 'P')
+                // ZENTEVIK, 'A' for LANRALIN. With neither flag set, it is always refused.
+                if (OTAData.ZENTEVIK && data[4] == 'P')
                 {
                     success = true;
                 }
 
-                if (OTAData.AOC && data[4] == 'A')
+                if (OTAData.LANRALIN && data[4] == 'A')
                 {
                     success = true;
                 }

@@ -1,6 +1,5 @@
 using System.IO;
 using System;
-using Zalmenia.Monitor.Lib.Core;
 using System.Runtime.InteropServices;
 using SharpCompress.Archives;
 using SharpCompress.Common;

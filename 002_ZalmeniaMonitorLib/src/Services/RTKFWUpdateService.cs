@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Zalmenia.Monitor.Lib.Data;
-using Zalmenia.Monitor.Lib.Entities;
 using Zalmenia.Monitor.Lib.HubRTK;
 using Zalmenia.Monitor.Lib.Interface;
 
