@@ -94,7 +94,7 @@ namespace Zalmenia.Monitor.Lib
         // 测试 OTAConfig V2
         public void TestOTAConfigV2(string path, string sectionName)
         {
-            Console.Write(path + ", " + sectionName);
+            Logger.PrintInfo(configService.TestOTAConfig(path, sectionName) ? "测试通过，请进一步检查以上指令步骤和内容是否对上" : "测试失败");
         }
 
         // 解析OTAConfig.xml

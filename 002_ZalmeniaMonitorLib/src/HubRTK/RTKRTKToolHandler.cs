@@ -362,7 +362,6 @@ namespace Zalmenia.Monitor.Lib.HubRTK
                 return Array.Empty<(string name, string id)>();
             }
 
-            var cMonitorInfo = new CMonitorInfo();
             var tasks = new List<Task>();
             var devices = new List<(string name, string id)>();
             var enumLock = new object();
@@ -373,6 +372,8 @@ namespace Zalmenia.Monitor.Lib.HubRTK
                 // completion order, not in devs order.
                 tasks.Add(Task.Run(() =>
                 {
+                    // Each task reads into its own info, so a name always pairs with its own id.
+                    var cMonitorInfo = new CMonitorInfo();
                     if (OpenDevice(dev) == ErrorCode.Success)
                     {
                         Logger.LogInfo($"| INFO | EnumDDCDevices Open device {dev} Success.");
@@ -383,10 +384,10 @@ namespace Zalmenia.Monitor.Lib.HubRTK
                         return;
                     }
 
-                    res = ((IStandardFunction)this).GetModelName(ref cMonitorInfo);
-                    if (res != ErrorCode.Success)
+                    var modelResult = ((IStandardFunction)this).GetModelName(ref cMonitorInfo);
+                    if (modelResult != ErrorCode.Success)
                     {
-                        Logger.LogWarn($"| WARN | EnumDDCDevices device {dev} GetModelName Fail: {res}.");
+                        Logger.LogWarn($"| WARN | EnumDDCDevices device {dev} GetModelName Fail: {modelResult}.");
                         RTKRTKApi.RH_CloseDev(GlobalData.RTKDevices[dev]);
                         return;
                     }

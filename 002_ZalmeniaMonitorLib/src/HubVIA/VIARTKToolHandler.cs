@@ -182,30 +182,34 @@ namespace Zalmenia.Monitor.Lib.HubVIA
             return ((IRTKCommands)this).ISPFlow();
         }
 
-        public ErrorCode GetMonitorInfo(ref CMonitorInfo cMonitorInfo, string modelName)
+        /// <summary>
+        /// Shared by the RTK scaler behind a VIA hub and behind an RTK hub: handler is the bridge
+        /// the DDC requests go through.
+        /// </summary>
+        internal static ErrorCode GetMonitorInfo(IStandardFunction handler, ref CMonitorInfo cMonitorInfo, string modelName)
         {
             ErrorCode monitorInfoResult = ErrorCode.Success;
             for (int iTry = 1; iTry <= 3; iTry++)
             {
-                monitorInfoResult = ((IStandardFunction)this).GetModelName(ref cMonitorInfo);
+                monitorInfoResult = handler.GetModelName(ref cMonitorInfo);
                 if (monitorInfoResult == ErrorCode.Success)
                 {
                     // A wrong model ends the call at once, without the remaining retries.
                     if (!Utils.CheckTargetModelName(ref cMonitorInfo, modelName)) return ErrorCode.Fail_GetModelName_NotTarget;
-                    ((IStandardFunction)this).GetScalerType(out string _);
+                    handler.GetScalerType(out string _);
 
-                    monitorInfoResult = ((IStandardFunction)this).GetBOMString(ref cMonitorInfo);
+                    monitorInfoResult = handler.GetBOMString(ref cMonitorInfo);
 
                     if (monitorInfoResult == ErrorCode.Success)
                     {
-                        monitorInfoResult = ((IStandardFunction)this).GetDualImage(ref cMonitorInfo);
+                        monitorInfoResult = handler.GetDualImage(ref cMonitorInfo);
                         if (monitorInfoResult == ErrorCode.Success)
                         {
                             // The boot flag address is read only for a nonzero result code; the
                             // value itself is discarded.
-                            monitorInfoResult = ((IStandardFunction)this).GetBootFlagAddress(out _);
+                            monitorInfoResult = handler.GetBootFlagAddress(out _);
                             if (monitorInfoResult == ErrorCode.Success)
-                                monitorInfoResult = ((IStandardFunction)this).GetVersion(ref cMonitorInfo);
+                                monitorInfoResult = handler.GetVersion(ref cMonitorInfo);
                         }
                     }
                     else
@@ -224,10 +228,10 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                         {
                             // For any other BOM failure, panel name and version are still tried,
                             // but the attempt counts as successful only if they succeed.
-                            monitorInfoResult = ((IStandardFunction)this).GetPanelName(ref cMonitorInfo);
+                            monitorInfoResult = handler.GetPanelName(ref cMonitorInfo);
                             if (monitorInfoResult == ErrorCode.Success)
                             {
-                                monitorInfoResult = ((IStandardFunction)this).GetVersion(ref cMonitorInfo);
+                                monitorInfoResult = handler.GetVersion(ref cMonitorInfo);
                             }
                         }
                     }
@@ -247,7 +251,7 @@ namespace Zalmenia.Monitor.Lib.HubVIA
             return monitorInfoResult;
         }
 
-        public ErrorCode GetMonitorInfo(out Dictionary<string, string[]> monitorInfo, ref CMonitorInfo cMonitorInfo, string modelName)
+        internal static ErrorCode GetMonitorInfo(IStandardFunction handler, out Dictionary<string, string[]> monitorInfo, ref CMonitorInfo cMonitorInfo, string modelName)
         {
             ErrorCode monitorInfoResult = ErrorCode.Success;
             // The caller's structure is always replaced, so any earlier contents are lost even if
@@ -260,7 +264,7 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                 // The dictionary is rebuilt on every attempt, so after a retry only the last
                 // attempt's results are returned.
                 monitorInfo = new Dictionary<string, string[]>();
-                ErrorCode getInfoErrorCode = ((IStandardFunction)this).GetModelName(ref cMonitorInfo);
+                ErrorCode getInfoErrorCode = handler.GetModelName(ref cMonitorInfo);
                 if (!Utils.CheckTargetModelName(ref cMonitorInfo, modelName)) return ErrorCode.Fail_GetModelName_NotTarget;
                 monitorInfo.Add("ModelName", new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success ? cMonitorInfo.strFWModelNameInfo : "" });
                 if (getInfoErrorCode != ErrorCode.Success)
@@ -268,14 +272,14 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                     monitorInfoResult = getInfoErrorCode;
                 }
 
-                getInfoErrorCode = ((IStandardFunction)this).GetPanelName(ref cMonitorInfo);
+                getInfoErrorCode = handler.GetPanelName(ref cMonitorInfo);
                 monitorInfo.Add("PanelName",    new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success ? cMonitorInfo.strFWPanelName : "" });
                 if (getInfoErrorCode != ErrorCode.Success)
                 {
                     monitorInfoResult = getInfoErrorCode;
                 }
 
-                getInfoErrorCode = ((IStandardFunction)this).GetVersion(ref cMonitorInfo);
+                getInfoErrorCode = handler.GetVersion(ref cMonitorInfo);
                 monitorInfo.Add("FWVersion",    new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success ? cMonitorInfo.strFWVersion : "" });
                 if (getInfoErrorCode != ErrorCode.Success)
                 {
@@ -284,22 +288,22 @@ namespace Zalmenia.Monitor.Lib.HubVIA
 
                 // BOM, dual image, boot flag and scaler type failures are recorded in the
                 // dictionary only; they do not change the returned code.
-                getInfoErrorCode = ((IStandardFunction)this).GetBOMString(ref cMonitorInfo);
+                getInfoErrorCode = handler.GetBOMString(ref cMonitorInfo);
                 monitorInfo.Add("BOMString",    new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success ? cMonitorInfo.strFWPanelName : "" });
                 
-                getInfoErrorCode = ((IStandardFunction)this).GetDualImage(ref cMonitorInfo);
+                getInfoErrorCode = handler.GetDualImage(ref cMonitorInfo);
                 // The bank number is shown next to its flash base address at 64 KiB per bank.
                 // Example: bank 2 gives 0x20000.
                 monitorInfo.Add("DualImageBank", new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success
                     ? "0x" + cMonitorInfo.iDualImageBank.ToString("X") + " (FWBaseAddrInFlash : 0x" + (cMonitorInfo.iDualImageBank * 64 * 1024).ToString("X") + ")"
                     : "" });
                 
-                getInfoErrorCode = ((IStandardFunction)this).GetBootFlagAddress(out int bootFlagAddress);
+                getInfoErrorCode = handler.GetBootFlagAddress(out int bootFlagAddress);
                 monitorInfo.Add("BootFlagAddress", new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success
                     ? "0x" + bootFlagAddress.ToString("X8")
                     : "" });
 
-                getInfoErrorCode = ((IStandardFunction)this).GetScalerType(out string scalerType);
+                getInfoErrorCode = handler.GetScalerType(out string scalerType);
                 monitorInfo.Add("ScalerType", new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success
                     ? scalerType
                     : "" });

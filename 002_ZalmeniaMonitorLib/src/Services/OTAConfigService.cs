@@ -303,7 +303,7 @@ namespace Zalmenia.Monitor.Lib.Services
         /// </summary>
         /// <param name="path">OTA 配置文件的路径</param>
         /// <returns>执行成功与否</returns>
-        internal bool TestOTAConfig(string path)
+        internal bool TestOTAConfig(string path, string sectionName = null)
         {
             try
             {
@@ -328,7 +328,7 @@ namespace Zalmenia.Monitor.Lib.Services
                     return true;
                 });
 
-                return ExecOTAConfig(path);
+                return ExecOTAConfig(path, sectionName);
             }
             catch (Exception e)
             {
@@ -342,13 +342,16 @@ namespace Zalmenia.Monitor.Lib.Services
         /// </summary>
         /// <param name="path">OTA 配置文件的路径</param>
         /// <returns>执行成功与否</returns>
-        internal bool ExecOTAConfig(string path)
+        internal bool ExecOTAConfig(string path, string sectionName = null)
         {
             try
             {
-                // Only this key of the JSON file is used; if it is missing the value is null and
-                // parsing rejects it.
-                var result = ReadI2CConfigSection(ReadI2CJsonConfigFile(path, "DisableFlashHardwareWriteProtection"));
+                // Without a section name only this key of the JSON file is used; if it is missing
+                // the value is null and parsing rejects it. A section name reads the "[section]"
+                // form instead.
+                var result = ReadI2CConfigSection(sectionName == null
+                    ? ReadI2CJsonConfigFile(path, "DisableFlashHardwareWriteProtection")
+                    : ReadI2CConfigFile(path, sectionName));
                 // The whole section is parsed before the first command is sent, so a malformed
                 // line fails the run with nothing sent.
                 return result.Item1 ? ExecCommands(result.Item2) : false;
