@@ -66,6 +66,11 @@ namespace Zalmenia.Monitor.Lib.Services
 
         internal string GetGenesysPackageVersion()
         {
+            // An absent tool is an expected state (no Genesys package installed), not a fault.
+            if (!File.Exists(ToolPath))
+            {
+                return "0.0.0.0";
+            }
             var (code, output) = Run("-version");
             return code == 0 && output.Count > 0 ? output[0].Trim() : "0.0.0.0";
         }
