@@ -47,14 +47,23 @@ namespace ZalmeniaMonitorLib.Tests
         public void InitAndRuntimeVersion_CarryTheToolVersion()
         {
             var printed = new List<string>();
-            Logger.SetLogger((l, s) => { }, (l, s) => printed.Add(s));
-            try { Service.Init(); } finally { Logger.SetLogger(null); }
-            Assert.Contains(printed, p => p?.Contains("version 1.0.0.0") == true);
-            Assert.Equal(("GENESYS_DRIVER", "1.0.0.0"), Service.GetRuntimeVersion().Single());
+            Logger.SetLogger((l, s) => { }, (l, s) => printed.Add(s ?? ""));
+            try
+            {
+                Service.Init();
+                Assert.Contains(printed, p => p.EndsWith("GenesysHubTool.exe version 1.0.0.0"));
+                Assert.Equal(("GENESYS_DRIVER", "1.0.0.0"), Service.GetRuntimeVersion().Single());
 
-            Environment.SetEnvironmentVariable("ZALMENIA_GENESYS_TOOL", Path.Combine(state, "missing.exe"));
-            Service.Init();
-            Assert.Equal(("GENESYS_DRIVER", "0.0.0.0"), Service.GetRuntimeVersion().Single());
+                // Tool absent: Init only logs, and the entry falls back to 0.0.0.0.
+                Environment.SetEnvironmentVariable("ZALMENIA_GENESYS_TOOL", Path.Combine(state, "missing.exe"));
+                Service.Init();
+                Assert.Contains(printed, p => p.EndsWith("missing.exe version 0.0.0.0"));
+                Assert.Equal(("GENESYS_DRIVER", "0.0.0.0"), Service.GetRuntimeVersion().Single());
+            }
+            finally
+            {
+                Logger.SetLogger(null);
+            }
         }
 
         [Fact]
@@ -95,7 +104,10 @@ namespace ZalmeniaMonitorLib.Tests
         {
             var (type, _, _, log, _, _, _) = Service.GatherInfo(HubScalerType.Genesys);
             Assert.Equal(HubScalerType.Genesys, type);
-            Assert.Contains("vid_05e3", log);
+            // The device interface of the hub and the USB device itself, and nothing else.
+            Assert.Contains(@"\\?\usb#vid_05e3&pid_0610#genesys0001#{f18a0e88-c30c-11d0-8815-00a0c906bed8}", log);
+            Assert.Contains(@"\\?\usb#vid_05e3&pid_0610#genesys0002#{a5dcbf10-6530-11d2-901f-00c04fb951ed}", log);
+            Assert.Equal(2, log.Split(", ").Length);
         }
     }
 }
