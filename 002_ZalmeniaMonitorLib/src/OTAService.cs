@@ -318,18 +318,17 @@ namespace Zalmenia.Monitor.Lib
         // 中断读取Flash
         public void AbortReadFlashData(HubScalerType hubScalerType)
         {
-            lock (Const_Lock.Monitor)
+            // No device lock: the read it stops holds that lock until it ends, and only a flag is
+            // set here.
+            switch (hubScalerType)
             {
-                switch (hubScalerType)
-                {
-                    case HubScalerType.VIA_RTK: viaFW.AbortReadFlashData(ScalerType.RTK); break;
-                    case HubScalerType.RTK_RTK: rtkFW.AbortReadFlashData(); break;
+                case HubScalerType.VIA_RTK: viaFW.AbortReadFlashData(ScalerType.RTK); break;
+                case HubScalerType.RTK_RTK: rtkFW.AbortReadFlashData(); break;
 
-                    default:
-                        Logger.PrintInfo($"[AbortReadFlashData] AbortReadFlashData is not support HubScalerType {hubScalerType}");
-                        return;
+                default:
+                    Logger.PrintInfo($"[AbortReadFlashData] AbortReadFlashData is not support HubScalerType {hubScalerType}");
+                    return;
 
-                }
             }
         }
 
