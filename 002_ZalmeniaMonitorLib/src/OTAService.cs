@@ -94,7 +94,7 @@ namespace Zalmenia.Monitor.Lib
         // 测试 OTAConfig V2
         public void TestOTAConfigV2(string path, string sectionName)
         {
-            Console.Write(path + ", " + sectionName);
+            Logger.PrintInfo(configService.TestOTAConfig(path, sectionName) ? "测试通过，请进一步检查以上指令步骤和内容是否对上" : "测试失败");
         }
 
         // 解析OTAConfig.xml
@@ -318,18 +318,17 @@ namespace Zalmenia.Monitor.Lib
         // 中断读取Flash
         public void AbortReadFlashData(HubScalerType hubScalerType)
         {
-            lock (Const_Lock.Monitor)
+            // No device lock: the read it stops holds that lock until it ends, and only a flag is
+            // set here.
+            switch (hubScalerType)
             {
-                switch (hubScalerType)
-                {
-                    case HubScalerType.VIA_RTK: viaFW.AbortReadFlashData(ScalerType.RTK); break;
-                    case HubScalerType.RTK_RTK: rtkFW.AbortReadFlashData(); break;
+                case HubScalerType.VIA_RTK: viaFW.AbortReadFlashData(ScalerType.RTK); break;
+                case HubScalerType.RTK_RTK: rtkFW.AbortReadFlashData(); break;
 
-                    default:
-                        Logger.PrintInfo($"[AbortReadFlashData] AbortReadFlashData is not support HubScalerType {hubScalerType}");
-                        return;
+                default:
+                    Logger.PrintInfo($"[AbortReadFlashData] AbortReadFlashData is not support HubScalerType {hubScalerType}");
+                    return;
 
-                }
             }
         }
 
