@@ -53,6 +53,9 @@ namespace ZalmeniaMonitorLib.Tests
         {
             Select(hub, model, hubScalerType, fwBase);
             var path = Image($"{model}_V2.bin", 0x20000, out var image);
+            // The RTK flow runs the OTAConfig.json beside the firmware to unlock the flash.
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "OTAConfig.json"),
+                "{\"DisableFlashHardwareWriteProtection\": \"S-94-30-5A-P\\r\\nS-94-30-S-95-[v]-P\\r\\nS-94-31-[w]-P <w = v & F0 | 03>\"}");
             var running = new List<object>();
             EventSystem.AddListener(Event_Global.IsRunning, running.Add);
             var progress = new List<double>();
@@ -71,6 +74,7 @@ namespace ZalmeniaMonitorLib.Tests
             if (hubScalerType != HubScalerType.VIA_MTK)
             {
                 Assert.Equal(new byte[] { 0xAA, 0x55 }, StandIn.ReadFlash(hub, fwBase - 0x1000, 2));
+                Assert.Equal(0x53, StandIn.Stub_ReadRegister(hub, 0x94, 0x31));
             }
             Assert.Equal(100, progress[^1]);
             Assert.True(inUpdate);
