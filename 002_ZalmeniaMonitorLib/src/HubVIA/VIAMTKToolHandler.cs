@@ -1084,12 +1084,16 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                         { return false; }
                     }
 
-                    for (int k = 0; k < 0x20; k++)
+                    // A mismatch ends the window early, so j stays short of 0x400 and the check
+                    // below fails.
+                    int k = 0;
+                    while (k < 0x20 && i2cpkt[k].Equals(OTAData.G_ProgramData[i + j + k]))
                     {
-                        if (!i2cpkt[k].Equals(OTAData.G_ProgramData[i + j + k]))
-                        {
-                            break;
-                        }
+                        k++;
+                    }
+                    if (k < 0x20)
+                    {
+                        break;
                     }
                 }
 
