@@ -21,19 +21,10 @@ namespace ZalmeniaMonitorLib.Tests
         private const int Refused = 1;
         private static readonly OTAService Service = OTAService.Instance;
 
-        [DllImport("libc", EntryPoint = "setenv")]
-        private static extern int SetEnv(string name, string value, int overwrite);
-
-        [DllImport("winusb.dll")]
-        private static extern void Stub_Reset();
-
-        [DllImport("winusb.dll")]
-        private static extern int Stub_ReadFlash(string hub, uint addr, byte[] buf, uint len);
-
         public BridgeTests()
         {
-            SetEnv("ZALMENIA_STUB_HUBS", "VIA_MTK,RTK", 1);
-            Stub_Reset();
+            StandIn.Attach("VIA_MTK,RTK");
+            StandIn.Stub_Reset();
             Service.SetSetting("ZENTEVIK", "LANRALIN");
             Assert.Equal(0, B.Rescan().Code);
         }
@@ -219,10 +210,10 @@ namespace ZalmeniaMonitorLib.Tests
             Assert.Equal("ZM32U3", Body()["Name"]);
 
             // The selection stays while its monitor is still found, though it is no longer first.
-            SetEnv("ZALMENIA_STUB_HUBS", "VIA_RTK,RTK", 1);
+            StandIn.Attach("VIA_RTK,RTK");
             Assert.Equal(new[] { "ZM27Q2", "ZM32U3" }, (List<string>)Ok(B.Rescan()).Data);
             Assert.Equal("ZM32U3", Body()["Name"]);
-            SetEnv("ZALMENIA_STUB_HUBS", "VIA_RTK", 1);
+            StandIn.Attach("VIA_RTK");
             Ok(B.Rescan());
             Assert.Equal("ZM27Q2", Body()["Name"]);
         }
@@ -254,9 +245,7 @@ namespace ZalmeniaMonitorLib.Tests
             var bin = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ZM24F1_V1.03.bin");
             File.WriteAllBytes(bin, image);
             Ok(B.UpdateFirmware(bin));
-            var flash = new byte[image.Length];
-            Assert.Equal(0, Stub_ReadFlash("VIA_MTK", 0x10000, flash, (uint)flash.Length));
-            Assert.Equal(image, flash);
+            Assert.Equal(image, StandIn.ReadFlash("VIA_MTK", 0x10000, image.Length));
             AllRefused(B.UpdateFirmware(""));
         }
 
