@@ -23,7 +23,7 @@ namespace Zalmenia.Equipment.Option.Lib
     /// refused value; 2 no monitor selected; 3 a code the selected monitor does not list; 4 a
     /// display change Windows refused.</para>
     /// <para>Data: the value sent; for the timer and power-program setters the fields of that group
-    /// sent so far (VCP code -> value); for reads, see each method.</para>
+    /// sent so far to the selected monitor (VCP code -> value); for reads, see each method.</para>
     /// </summary>
     public class SystemOper
     {
