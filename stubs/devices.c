@@ -379,7 +379,11 @@ static void mtk_dbg_write(mon_t *m, const uint8_t *d, int n)
     if (n >= 5 && memcmp(d, "SERDB", 5) == 0) { m->serdb = 1; return; }
     if (n < 1) return;
     if (d[0] == 0x45) { m->serdb = 0; return; }
-    if (d[0] == 0x10 && n >= 3) {
+    /* 10 H L: pointer to register H:L; 10 H L V: pointer and write V; 10 V: write V at the
+       pointer. A 1-byte read at B3 returns the register at the pointer. */
+    if (d[0] == 0x10 && n == 2) {
+        m->dbg[m->dbg_ptr] = d[1];
+    } else if (d[0] == 0x10 && n >= 3) {
         m->dbg_ptr = (uint16_t)(d[1] << 8 | d[2]);
         m->dbg_bank[d[2]] = d[1];
         if (n >= 4) m->dbg[m->dbg_ptr] = d[3];
