@@ -1,5 +1,7 @@
 using System.IO;
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using SharpCompress.Archives;
 using SharpCompress.Common;
@@ -43,6 +45,26 @@ namespace Zalmenia.Monitor.Lib.Services
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Blocks until the update task ends, reporting the flow's progress meanwhile.
+        /// </summary>
+        protected static ErrorCode WaitWithProgress(Task<ErrorCode> task, Action<double> progress, Func<int> programProgress)
+        {
+            // Each pass sleeps twice for one second, so progress is reported about every two
+            // seconds and completion can be noticed up to two seconds late.
+            while (!task.IsCompleted)
+            {
+                Thread.Sleep(1000);
+                progress?.Invoke(programProgress());
+                Thread.Sleep(1000);
+            }
+            // Reports once more after the task ends, so the caller sees the final progress value
+            // even if the task finished between polls.
+            progress?.Invoke(programProgress());
+            // If FirmwareUpdate throws, Result rethrows it wrapped in an AggregateException.
+            return task.Result;
         }
 
         protected bool ExtractFile(string binOrZip, out string updateBin)

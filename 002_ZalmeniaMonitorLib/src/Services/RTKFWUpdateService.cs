@@ -209,19 +209,7 @@ namespace Zalmenia.Monitor.Lib.Services
                 return RTKRTKToolHandler.FirmwareUpdate(updateBin, disableCheck);
             });
 
-            // Each pass sleeps twice for one second, so progress is reported about every two
-            // seconds and completion can be noticed up to two seconds late.
-            while (!task.IsCompleted)
-            {
-                Thread.Sleep(1000);
-                progress?.Invoke(RTKRTKToolHandler.GetProgramProgress());
-                Thread.Sleep(1000);
-            }
-            // Reports once more after the task ends, so the caller sees the final progress value
-            // even if the task finished between polls.
-            progress?.Invoke(RTKRTKToolHandler.GetProgramProgress());
-            // If FirmwareUpdate throws, Result rethrows it wrapped in an AggregateException.
-            return task.Result;
+            return WaitWithProgress(task, progress, RTKRTKToolHandler.GetProgramProgress);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Zalmenia.Monitor.Lib.Data;
 using Zalmenia.Monitor.Lib.HubVIA;
@@ -32,11 +31,7 @@ namespace Zalmenia.Monitor.Lib.Services
         /// </summary>
         private void OpenDevices()
         {
-            foreach (var device in GlobalData.VIAToolHandlers.Values)
-            {
-                WinUSB.CloseDevice(device.dvc, device.mtkPtr);
-            }
-            GlobalData.VIAToolHandlers.Clear();
+            CloseDevices();
 
             foreach (var path in NativeHandler.EnumerateDevices().Where(d => d.ToLower().Contains("vid_2109")))
             {
@@ -240,12 +235,17 @@ namespace Zalmenia.Monitor.Lib.Services
 
         internal void CloseDevice()
         {
+            CloseDevices();
+            currentDevice = null;
+        }
+
+        private static void CloseDevices()
+        {
             foreach (var device in GlobalData.VIAToolHandlers.Values)
             {
                 WinUSB.CloseDevice(device.dvc, device.mtkPtr);
             }
             GlobalData.VIAToolHandlers.Clear();
-            currentDevice = null;
         }
 
         #endregion
@@ -355,15 +355,7 @@ namespace Zalmenia.Monitor.Lib.Services
             progress?.Invoke(0);
             var otaData = handler.GetOTAData();
             var task = Task.Run(() => handler.FirmwareUpdate(otaData.cMonitorInfo, updateBin, disableCheck));
-
-            while (!task.IsCompleted)
-            {
-                Thread.Sleep(1000);
-                progress?.Invoke((int)otaData.ProgramProgress);
-                Thread.Sleep(1000);
-            }
-            progress?.Invoke((int)otaData.ProgramProgress);
-            return task.Result;
+            return WaitWithProgress(task, progress, () => (int)otaData.ProgramProgress);
         }
 
         #endregion
