@@ -46,13 +46,13 @@ namespace ZalmeniaMonitorLib.Tests
         }
 
         [Theory]
-        [InlineData("VIA_MTK", "ZM24F1", HubScalerType.VIA_MTK, 0x10000u)]
-        [InlineData("VIA_RTK", "ZM27Q2", HubScalerType.VIA_RTK, 0x20000u)]
-        [InlineData("RTK", "ZM32U3", HubScalerType.RTK_RTK, 0x40000u)]
-        public void UpdateFirmversion_FlashesTheImageAtTheBaseAddress(string hub, string model, HubScalerType hubScalerType, uint fwBase)
+        [InlineData("VIA_MTK", "ZM24F1", HubScalerType.VIA_MTK, 0x10000u, 0x20000)]
+        [InlineData("VIA_RTK", "ZM27Q2", HubScalerType.VIA_RTK, 0x20000u, 0x18000)]
+        [InlineData("RTK", "ZM32U3", HubScalerType.RTK_RTK, 0x40000u, 0xA000)]
+        public void UpdateFirmversion_FlashesTheImageAtTheBaseAddress(string hub, string model, HubScalerType hubScalerType, uint fwBase, int length)
         {
             Select(hub, model, hubScalerType, fwBase);
-            var path = Image($"{model}_V2.bin", 0x20000, out var image);
+            var path = Image($"{model}_V2.bin", length, out var image);
             // The RTK flow runs the OTAConfig.json beside the firmware to unlock the flash.
             File.WriteAllText(Path.Combine(Path.GetDirectoryName(path), "OTAConfig.json"),
                 "{\"DisableFlashHardwareWriteProtection\": \"S-94-30-5A-P\\r\\nS-94-30-S-95-[v]-P\\r\\nS-94-31-[w]-P <w = v & F0 | 03>\"}");
@@ -75,6 +75,9 @@ namespace ZalmeniaMonitorLib.Tests
             {
                 Assert.Equal(new byte[] { 0xAA, 0x55 }, StandIn.ReadFlash(hub, fwBase - 0x1000, 2));
                 Assert.Equal(0x53, StandIn.Stub_ReadRegister(hub, 0x94, 0x31));
+                // The RTK flows write the last part block whole, its rest as erased flash.
+                var blockEnd = (image.Length + 0xFFFF) & ~0xFFFF;
+                Assert.All(StandIn.ReadFlash(hub, fwBase + (uint)image.Length, blockEnd - image.Length), b => Assert.Equal(0xFF, b));
             }
             Assert.Equal(100, progress[^1]);
             Assert.True(inUpdate);
@@ -101,11 +104,17 @@ namespace ZalmeniaMonitorLib.Tests
         }
 
         [Fact]
-        public void UpdateFirmversion_RefusesAFileUnder1KiB()
+        public void UpdateFirmversion_FailsOnASmallOrMissingFile()
         {
             Select("RTK", "ZM32U3", HubScalerType.RTK_RTK);
             var small = Image("ZM32U3_V2.bin", 512, out _);
             Assert.Equal((uint)ErrorCode.Fail_FirmwareUpdate_InvalidFileSize, Service.UpdateFirmversion(small, null, "ZM32U3"));
+
+            // An update that throws still ends sleep prevention and the running state.
+            var missing = Path.Combine(Directory.CreateTempSubdirectory().FullName, "missing.zip");
+            Assert.Equal((uint)ErrorCode.Fail_UpdateFirmversion_Exception, Service.UpdateFirmversion(missing, null, "ZM32U3"));
+            Assert.False(Service.InFirmwareUpdate);
+            Assert.Equal(0x80000000u, StandIn.SetThreadExecutionState(0));
         }
 
         [Theory]

@@ -696,7 +696,7 @@ namespace Zalmenia.Monitor.Lib
                     }
 
                     // Sleep prevention covers the whole vendor update call; it is ended just
-                    // before IsRunning is cleared on the normal path.
+                    // before IsRunning is cleared, on the normal and the exception path.
                     sleepPrevent.StartSleepPreventThread(1000);
 
                     var result = (uint)ErrorCode.Fail_UpdateFirmversion_UnsupportHubScalerType;
@@ -722,6 +722,8 @@ namespace Zalmenia.Monitor.Lib
                 {
                     Logger.PrintError($"[UpdateFirmversion] UpdateFirmware Exception : {e}");
                 }
+
+                sleepPrevent.ExitSleepPreventThread();
 
                 // Cleared on the exception path too, so a failed update does not leave every
                 // guarded call refusing work.

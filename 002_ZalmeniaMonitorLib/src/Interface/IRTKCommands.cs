@@ -1037,17 +1037,18 @@ namespace Zalmenia.Monitor.Lib.Interface
         /// </summary>
         public ErrorCode WriteData()
         {
-            // Block numbers come from integer division by 64 KiB. With base 0x20000 and a program
-            // size of 0x30000, start = 2, end = 5, and blocks 2, 3 and 4 are written. Any part of
-            // the size beyond a whole multiple of 64 KiB adds no block.
+            // Block numbers come from division by 64 KiB. With base 0x20000 and a program size of
+            // 0x30000, start = 2, end = 5, and blocks 2, 3 and 4 are written. A part block past a
+            // whole multiple of 64 KiB counts as a whole one; its rest is written as erased flash.
             var start = (int)(GetOTAData().FWBaseAddrInFlash.Item2 / 65536);
-            var end = start + (int)(GetOTAData().G_ProgramSize / 65536);
+            var end = start + (int)((GetOTAData().G_ProgramSize + 65535) / 65536);
             var blockCount = end - start;
+            Array.Fill(GetOTAData().G_ProgramData, (byte)0xFF, (int)GetOTAData().G_ProgramSize, blockCount * 65536 - (int)GetOTAData().G_ProgramSize);
             var progressRange = 90;
             var progressStart = 6;
             // Each block gets an equal share of 90 progress points, starting at 6, so progress
             // ends just below 96 after the last block. With 3 blocks the share is 30, and block
-            // starts sit at 6, 36 and 66. blockCount must not be 0, or this share is infinite.
+            // starts sit at 6, 36 and 66.
             var progressPerPage = ((double)1 / (blockCount)) * (progressRange);
 
             if (GlobalData.DEBUG_MODE)
