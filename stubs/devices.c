@@ -1,5 +1,5 @@
 /*
- * winstub.c - a STAND-IN, not the real thing.
+ * devices.c - a STAND-IN, not the real thing.
  *
  * One small shared library that plays, for running the monitor library on Linux:
  *   - the Windows USB stack: kernel32 (CreateFile/CloseHandle/SetThreadExecutionState),
@@ -8,8 +8,8 @@
  *   - the RTK hub DLL (RTKUSBSDKDriverLib\32bitrelease\RhHidAPI.dll, RH_* functions),
  *   - the monitors behind the hubs: DDC/CI, MTK ISP (serial debug + SPI bridge) and
  *     RTK ISP registers, each with a flash kept in memory.
- * It is written from the callers in 002_ZalmeniaMonitorLib (see shared NOTES), not from any
- * vendor source. Everything is in memory; Stub_Reset() restores the initial state.
+ * It is written from the callers in 002_ZalmeniaMonitorLib, not from any vendor source.
+ * Everything is in memory; Stub_Reset() restores the initial state.
  *
  * Attached hubs: env ZALMENIA_STUB_HUBS, read at each enumeration (SetupDiGetClassDevs,
  * RH_ListAllHidDev) and at CreateFile/RH_OpenHid: comma list of VIA_MTK, VIA_RTK, RTK,
@@ -225,6 +225,16 @@ static ext_t *ext_find(mon_t *m, uint8_t p, uint8_t a, uint8_t e, int create)
     return x;
 }
 
+/* A 1 written to 04, 06 or 08 restores all, the geometry or the colour codes from mdef. */
+static void vcp_restore(int mi, uint8_t code)
+{
+    static const uint8_t geometry[] = { 0x0E, 0x20, 0x30, 0x3E }, colour[] = { 0x14, 0x16, 0x18, 0x1A };
+    const uint8_t *set = code == 0x06 ? geometry : code == 0x08 ? colour : NULL;
+    if (code != 0x04 && !set) return;
+    for (int i = 0; i < mdef[mi].nvcp; i++)
+        if (!set || memchr(set, mdef[mi].vcp[i].code, 4)) mon[mi].vcp[i] = mdef[mi].vcp[i];
+}
+
 /* Content of a 0xFE string request; returns its length. */
 static int fe_content(int mi, const uint8_t k[4], uint8_t *out, int *is_sn)
 {
@@ -280,6 +290,7 @@ static void ddc_request(int mi, const uint8_t *d, int n)
     } else if (p[0] == 0x03 && k == 4) {                /* Set VCP */
         vcp_t *v = vcp_find(m, p[1]);
         if (v) v->cur = (uint16_t)(p[2] << 8 | p[3]);
+        if (v && v->cur == 1) vcp_restore(mi, p[1]);
     } else if (p[0] == 0x01 && k == 4) {                /* extended get (pre2, aCode01, ext) */
         ext_t *e = ext_find(m, p[1], p[2], p[3], 0);
         uint16_t v = e ? e->v : 0;

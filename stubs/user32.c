@@ -5,7 +5,7 @@
  * primary (device name NULL or \\.\DISPLAY1): a fixed list of modes, largest (native) first, and a
  * current mode with its orientation. Modes are reported in the current orientation, so a portrait
  * orientation (DMDO_90/DMDO_270) swaps width and height, as Windows does. Built into the stubs
- * library with winstub.c; everything is in memory.
+ * library with devices.c; everything is in memory.
  */
 #include <pthread.h>
 #include <stdint.h>

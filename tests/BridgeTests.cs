@@ -44,6 +44,8 @@ namespace ZalmeniaMonitorLib.Tests
             return value;
         }
 
+        private static int[] ReadAll(params byte[] codes) => codes.Select(Read).ToArray();
+
         private static void Write(byte code, ushort value)
         {
             var (type, id) = Selected();
@@ -128,10 +130,12 @@ namespace ZalmeniaMonitorLib.Tests
         [Fact]
         public void Colour_GainsTemplateAndResetRGB()
         {
-            Sets((() => B.SetRed("10"), 0x16, 10), (() => B.SetGreen("20"), 0x18, 20), (() => B.SetBlue("30"), 0x1A, 30),
-                (() => B.SetColorTemplate("8"), 0x14, 8), (() => B.ResetRGB(), 0x08, 1));
+            Sets((() => B.SetRed("90"), 0x16, 90), (() => B.SetGreen("80"), 0x18, 80), (() => B.SetBlue("70"), 0x1A, 70),
+                (() => B.SetColorTemplate("8"), 0x14, 8));
             AllRefused(B.SetRed("-1"), B.SetBlue("1e2"), B.SetColorTemplate("2"));
-            Assert.Equal(10, Read(0x16));
+            Assert.Equal(90, Read(0x16));
+            Ok(B.ResetRGB());
+            Assert.Equal(new[] { 0x05, 50, 50, 50 }, ReadAll(0x14, 0x16, 0x18, 0x1A));
         }
 
         [Fact]
@@ -157,12 +161,13 @@ namespace ZalmeniaMonitorLib.Tests
         [Fact]
         public void Geometry_SettingsAutoVGAAndResets()
         {
-            Sets((() => B.SetClock("40"), 0x0E, 40), (() => B.SetHPosition("45"), 0x20, 45),
-                (() => B.SetVPosition("55"), 0x30, 55), (() => B.SetPhase("60"), 0x3E, 60), (() => B.AutoVGA(), 0x1E, 1));
+            Sets((() => B.AutoVGA(), 0x1E, 1));
             foreach (var reset in new Func<JsonResult>[] { B.ResetClock, B.ResetHPosition, B.ResetVPosition, B.ResetPhase })
             {
-                Write(0x06, 0);
-                Sets((reset, 0x06, 1));
+                Sets((() => B.SetClock("40"), 0x0E, 40), (() => B.SetHPosition("45"), 0x20, 45),
+                    (() => B.SetVPosition("55"), 0x30, 55), (() => B.SetPhase("60"), 0x3E, 60));
+                Ok(reset());
+                Assert.Equal(new[] { 50, 50, 50, 50 }, ReadAll(0x0E, 0x20, 0x30, 0x3E));
             }
             AllRefused(B.SetPhase(""), B.SetClock("big"));
         }
@@ -188,9 +193,12 @@ namespace ZalmeniaMonitorLib.Tests
         [Fact]
         public void Language_AndFactoryReset()
         {
-            Sets((() => B.SetLanguage("10"), 0xCC, 0x0A), (() => B.Reset(), 0x04, 1));
+            Sets((() => B.SetLanguage("10"), 0xCC, 0x0A), (() => B.SetBrightness("40"), 0x10, 40), (() => B.SetContrast("60"), 0x12, 60),
+                (() => B.SetVolume("80"), 0x62, 80), (() => B.SetRed("10"), 0x16, 10), (() => B.SetClock("40"), 0x0E, 40));
             AllRefused(B.SetLanguage("5"), B.SetLanguage(""));
             Assert.Equal(0x0A, Read(0xCC));
+            Ok(B.Reset());
+            Assert.Equal(new[] { 0x02, 70, 50, 30, 50, 50 }, ReadAll(0xCC, 0x10, 0x12, 0x62, 0x16, 0x0E));
         }
 
         [Fact]
