@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Zalmenia.Monitor.Lib;
 
@@ -9,7 +11,8 @@ using Zalmenia.Monitor.Lib;
 namespace ZalmeniaMonitorLib.Tests
 {
     /// <summary>
-    /// The jobs that need no device: capabilities parsing, OTA config dry runs, Lua scripts.
+    /// The jobs that need no device: capabilities parsing, OTA config dry runs, Lua scripts, the
+    /// tool runner.
     /// </summary>
     public class NoDeviceTests
     {
@@ -71,6 +74,26 @@ namespace ZalmeniaMonitorLib.Tests
             Assert.EndsWith("测试通过，请进一步检查以上指令步骤和内容是否对上", RunAndCapture(() => Service.TestOTAConfigV2(path, "Unlock")));
             Assert.EndsWith("测试失败", RunAndCapture(() => Service.TestOTAConfigV2(path, "Other")));
             Assert.EndsWith("测试失败", RunAndCapture(() => Service.TestOTAConfigV2(path, "Missing")));
+        }
+
+        [Fact]
+        public void Executor_ChildNeverStallsOnItsStreams()
+        {
+            // Each call hangs if a pipe is left undrained or stdin is left open.
+            T Run<T>(System.Func<T> call)
+            {
+                var task = Task.Run(call);
+                Assert.True(task.Wait(System.TimeSpan.FromSeconds(30)));
+                return task.Result;
+            }
+            Assert.Equal(0, Run(() => Executor.Execute("cat", "", null)));
+            var sync = Run(() => Executor.Execute(new System.Diagnostics.ProcessStartInfo("head", "-c 200000 /dev/zero")
+                { RedirectStandardOutput = true, RedirectStandardError = true }, asynchronous: false));
+            Assert.Equal((0, 200002), (sync.Item1, sync.Item2.Length));
+
+            var marker = Path.Combine(Directory.CreateTempSubdirectory().FullName, "done");
+            Executor.Execute(fileName: "sh", workingDirectory: null, arguments: $"-c \"head -c 200000 /dev/zero; touch {marker}\"", wait: false, printOnScreen: false);
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(marker), 30000));
         }
 
         public static int Twice(int value) => LastValue = value * 2;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 
 namespace Zalmenia.Monitor.Lib
 {
@@ -137,36 +138,43 @@ namespace Zalmenia.Monitor.Lib
                 {
                     StartInfo = psi
                 };
-                // Handlers are attached only when output is redirected, the caller waits and
-                // reading is asynchronous. Otherwise nothing would consume the events.
-                if (psi.RedirectStandardError & wait & asynchronous)
+                // A waited process is released on return; one not waited for keeps its handle and
+                // readers.
+                using Process? waited = wait ? p : null;
+                // Handlers are attached whenever output is redirected and reading is asynchronous,
+                // waited for or not, so the child never stalls on a full pipe.
+                if (psi.RedirectStandardError & asynchronous)
                     p.ErrorDataReceived += errorDataRecived ??
                         (printOnScreen ? PrintData : LogData);
-                if (psi.RedirectStandardOutput & wait & asynchronous)
+                if (psi.RedirectStandardOutput & asynchronous)
                     p.OutputDataReceived += outputDataRecived ??
                         (printOnScreen ? PrintData : LogData);
                 p.Start();
+                // Nothing is ever written to a redirected stdin, so it is closed at once and a
+                // child reading it sees end of input.
+                if (psi.RedirectStandardInput)
+                    p.StandardInput.Close();
                 // Asynchronous reading can only begin after Start, and handlers must be attached
                 // before it begins.
-                if (psi.RedirectStandardError & wait & asynchronous)
+                if (psi.RedirectStandardError & asynchronous)
                     p.BeginErrorReadLine();
-                if (psi.RedirectStandardOutput & wait & asynchronous)
+                if (psi.RedirectStandardOutput & asynchronous)
                     p.BeginOutputReadLine();
                 if (wait)
                 {
+                    // Synchronous mode reads both streams while the child runs, so neither pipe
+                    // can fill and stall it. The two parts are joined with CRLF even when both
+                    // are empty.
+                    var output = (psi.RedirectStandardOutput && !asynchronous)
+                        ? p.StandardOutput.ReadToEndAsync()
+                        : Task.FromResult(string.Empty);
+                    var error = (psi.RedirectStandardError && !asynchronous)
+                        ? p.StandardError.ReadToEndAsync()
+                        : Task.FromResult(string.Empty);
                     // WaitForExit with no timeout blocks until the child exits. With asynchronous
                     // reading it also waits for the output events to finish.
                     p.WaitForExit();
-                    // Synchronous mode reads all of stdout before stderr, only after exit. A child
-                    // that fills the stderr pipe first could stall. The two parts are joined with
-                    // CRLF even when both are empty.
-                    return (p.ExitCode,
-                        ((psi.RedirectStandardOutput && wait && !asynchronous)
-                            ? p.StandardOutput.ReadToEnd()
-                            : string.Empty) + "\r\n" +
-                        ((psi.RedirectStandardError && wait && !asynchronous)
-                            ? p.StandardError.ReadToEnd()
-                            : string.Empty));
+                    return (p.ExitCode, output.Result + "\r\n" + error.Result);
                 }
                 // Sentinel for "not waited": the process was started but has no exit code yet.
                 return (-1234567890, string.Empty);
