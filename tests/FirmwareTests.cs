@@ -165,7 +165,7 @@ namespace ZalmeniaMonitorLib.Tests
             Select("RTK", "ZM32U3", HubScalerType.RTK_RTK);
             Assert.Equal(ErrorCode.Success, Service.DeviceIni(HubScalerType.RTK_RTK, "ZM32U3"));
             var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "OTAConfig.json");
-            File.WriteAllText(path, "{\"DisableFlashHardwareWriteProtection\": \"S-94-6D-5A-P\\r\\nS-94-6D-S-95-[v]-P\\r\\nS-94-6C-[w]-P <w = v & F0 | 03>\"}");
+            File.WriteAllText(path, "{\"DisableFlashHardwareWriteProtection\": \"S-94-6D-5A-P\\r\\nS-94-6D-S-95-[v]-P\\r\\nS-94-6C-[be]-P <be = v & 0XF0 | 03>\"}");
             Service.ExecOTAConfig(HubScalerType.RTK_RTK, path);
             Assert.Equal(0x5A, StandIn.Stub_ReadRegister("RTK", 0x94, 0x6D));
             Assert.Equal(0x53, StandIn.Stub_ReadRegister("RTK", 0x94, 0x6C));

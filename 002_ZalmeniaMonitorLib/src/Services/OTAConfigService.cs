@@ -454,10 +454,10 @@ namespace Zalmenia.Monitor.Lib.Services
                                 {
                                     byte source = variables[m.Groups["variable"].Value];
                                     var nextCatch = Regex.Replace(m.Groups["nextCatch"].Value, @"\s*", "");
-                                    nextCatch = nextCatch.Replace("0x", "");
-                                    // After whitespace and "0x" are removed, each term is exactly
-                                    // three characters, an operator and two hex digits, hence the
-                                    // multiple-of-three check.
+                                    nextCatch = Regex.Replace(nextCatch, "0x", "", RegexOptions.IgnoreCase);
+                                    // After whitespace and "0x" or "0X" are removed, each term
+                                    // is exactly three characters, an operator and two hex
+                                    // digits, hence the multiple-of-three check.
                                     if (nextCatch.Length % 3 != 0)
                                     {
                                         Logger.PrintError($"| ERROR | 无法执行 RTKWriteVariable, 格式不正确：\"{m.Groups["nextCatch"].Value}\"");
@@ -581,7 +581,7 @@ namespace Zalmenia.Monitor.Lib.Services
                                 {
                                     byte source = variables[m.Groups["variable"].Value];
                                     var nextCatch = Regex.Replace(m.Groups["nextCatch"].Value, @"\s*", "");
-                                    nextCatch = nextCatch.Replace("0x", "");
+                                    nextCatch = Regex.Replace(nextCatch, "0x", "", RegexOptions.IgnoreCase);
                                     if (nextCatch.Length % 3 != 0)
                                     {
                                         Logger.PrintError($"| ERROR | 无法执行 MTKWriteVariable, 格式不正确：\"{m.Groups["nextCatch"].Value}\"");
@@ -764,9 +764,9 @@ namespace Zalmenia.Monitor.Lib.Services
                     Logger.PrintInfo($"    读取指令 WriteVariable : [{_}]");
 
                     List<string> command = new List<string>();
-                    // The lookbehind skips everything after "<", so hex-looking constants in the
-                    // expression do not become bytes to send.
-                    foreach (Match __ in Regex.Matches(_.Value, @"(?<!<.*)(0x){0,1}(?<value>[\da-f]{2})(a|n){0,1}\s*-{0,1}\s*", RegexOptions.IgnoreCase).Cast<Match>())
+                    // The lookbehind skips everything after "<" and inside "[...]", so hex-looking
+                    // constants in the expression and letters of the name do not become bytes.
+                    foreach (Match __ in Regex.Matches(_.Value, @"(?<!(<.*)|(\[[^\]]*))(0x){0,1}(?<value>[\da-f]{2})(a|n){0,1}\s*-{0,1}\s*", RegexOptions.IgnoreCase).Cast<Match>())
                     {
                         command.Add("0x" + __.Groups["value"].Value);
                     }
