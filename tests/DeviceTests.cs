@@ -92,6 +92,8 @@ namespace ZalmeniaMonitorLib.Tests
             Assert.Contains("VID_0BDA", Service.GatherInfo().Item4.ToUpper());
 
             Assert.Equal((uint)ErrorCode.Fail_GetModelName_NotTarget, Service.GetMonitorInfo("ZX99").Item1);
+            // The model name must match whole: a prefix of it is another model.
+            Assert.Equal((uint)ErrorCode.Fail_GetModelName_NotTarget, Service.GetMonitorInfo("ZM24").Item1);
             Assert.Equal(HubScalerType.Unknown, Service.HubScalerType);
         }
 

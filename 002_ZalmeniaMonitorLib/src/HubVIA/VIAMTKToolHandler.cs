@@ -189,7 +189,7 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                 monitorInfo = new Dictionary<string, string[]>();
 
                 var res1 = ((IStandardFunction)this).GetModelName(ref cMonitorInfo);
-                if (!Utils.CheckTargetModelName(ref cMonitorInfo, modelName))
+                if (res1 == ErrorCode.Success && !Utils.CheckTargetModelName(ref cMonitorInfo, modelName))
                 {
                     return ErrorCode.Fail_GetModelName_NotTarget;
                 }
@@ -311,7 +311,10 @@ namespace Zalmenia.Monitor.Lib.HubVIA
             if (ISP_ChipProgram() == false)
             {
                 Logger.LogError("ISP_ChipProgram fail");
-                ISP_ChipProgram();
+                if (ISP_ChipProgram() == false)
+                {
+                    return ErrorCode.Fail_ISPFlow_WriteData;
+                }
             }
             OTAData.ProgramProgress = 70;
 
@@ -956,10 +959,10 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                 if (((IVIAToolHandler)this).I2CWriteCmd_DataNP(i2cpkt, 0x20, 10, 0xB1) == false)
                 { return false; }
 
-                // Offset 0xE0 is the last 32-byte chunk of a 256-byte page. Here the burst is
-                // closed with a stop, the frame ends with 0x12, and the loop waits until the flash
-                // reports not busy before starting the next page.
-                if ((counter % 0x100) == 0xE0)
+                // Offset 0xE0 is the last 32-byte chunk of a 256-byte page, and the image's last
+                // chunk ends its part page. Here the burst is closed with a stop, the frame ends
+                // with 0x12, and the loop waits until the flash reports not busy.
+                if ((counter % 0x100) == 0xE0 || counter + 0x20 >= OTAData.G_ProgramSize)
                 {
                     if (((IVIAToolHandler)this).I2CWriteCmd_DataP(i2cpkt, 0, 10, 0xB1) == false) { return false; }
 

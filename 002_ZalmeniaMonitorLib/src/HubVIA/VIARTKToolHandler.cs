@@ -265,7 +265,7 @@ namespace Zalmenia.Monitor.Lib.HubVIA
                 // attempt's results are returned.
                 monitorInfo = new Dictionary<string, string[]>();
                 ErrorCode getInfoErrorCode = handler.GetModelName(ref cMonitorInfo);
-                if (!Utils.CheckTargetModelName(ref cMonitorInfo, modelName)) return ErrorCode.Fail_GetModelName_NotTarget;
+                if (getInfoErrorCode == ErrorCode.Success && !Utils.CheckTargetModelName(ref cMonitorInfo, modelName)) return ErrorCode.Fail_GetModelName_NotTarget;
                 monitorInfo.Add("ModelName", new string[] { string.Format("{0}", getInfoErrorCode), getInfoErrorCode == ErrorCode.Success ? cMonitorInfo.strFWModelNameInfo : "" });
                 if (getInfoErrorCode != ErrorCode.Success)
                 {
